@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using Steamworks;
+using Steamworks.Data;
 
 namespace EightPlayers
 {
@@ -116,6 +117,15 @@ namespace EightPlayers
 
             // Set only when there is at least one player beyond the fourth.
             Valid = connected.Count > 3;
+        }
+
+        /// <summary>
+        /// Sends the current table, reliably, to every connection in the list.
+        /// </summary>
+        public static void Broadcast(List<SteamConnection> connections)
+        {
+            Encode(sendBuffer);
+            foreach (SteamConnection c in connections) c.connection.SendMessage(sendBuffer, SendType.Reliable);
         }
 
         private static void Encode(byte[] d)

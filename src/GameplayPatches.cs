@@ -96,6 +96,70 @@ namespace EightPlayers
         }
     }
 
+    /// <summary>
+    /// Spawn places for teams 5-8, and a place of its own for each player that SpawnPlayers
+    /// places. Every peer in lockstep computes the same places, so nothing here is random or
+    /// ordered by hashing or time.
+    /// </summary>
+    internal static class SpawnPlanner
+    {
+        // Players closer than this stand on the same place; it is also the step to the next place
+        private const float Spacing = 2f;
+
+        // Places taken in the current SpawnPlayers round
+        private static readonly List<Vector2> taken = new List<Vector2>();
+
+        /// <summary>
+        /// The existing spawns first and unchanged, then one for each missing team, each halving
+        /// the widest gap between neighbouring spawns from left to right.
+        /// </summary>
+        public static Vector2[] ExtendTeamSpawns(GameSessionHandler handler)
+        {
+            var spawns = new List<Vector2>(handler.teamSpawns);
+            while (spawns.Count < Plugin.MaxTeams)
+            {
+                var row = new List<Vector2>(spawns);
+                row.Sort((a, b) => a.x != b.x ? a.x.CompareTo(b.x) : a.y.CompareTo(b.y));
+
+                int widest = 0;
+                float widestGap = 0f;
+                for (int i = 0; i + 1 < row.Count; i++)
+                {
+                    float gap = Vector2.Distance(row[i], row[i + 1]);
+                    if (gap > widestGap)
+                    {
+                        widestGap = gap;
+                        widest = i;
+                    }
+                }
+
+                // Spawns too close to split get a place right of the rightmost one
+                spawns.Add(widestGap < 2f * Spacing
+                    ? row[row.Count - 1] + new Vector2(Spacing, 0f)
+                    : (row[widest] + row[widest + 1]) * 0.5f);
+            }
+            return spawns.ToArray();
+        }
+
+        public static void Prepare(GameSessionHandler handler) => taken.Clear();
+
+        public static void Finish() => taken.Clear();
+
+        /// <summary>
+        /// The position given, unless a player of this round already stands there; else the
+        /// nearest free place beside it, right before left.
+        /// </summary>
+        public static Vector2 NextPosition(Vector2 position)
+        {
+            Vector2 free = position;
+            // Steps 1, 2, 3, 4 try +1, -1, +2, -2 spacings from the position
+            for (int step = 1; taken.Exists(p => Vector2.Distance(p, free) < Spacing); step++)
+                free = position + new Vector2((step + 1) / 2 * (step % 2 == 1 ? Spacing : -Spacing), 0f);
+            taken.Add(free);
+            return free;
+        }
+    }
+
     // Lockstep with up to 8 entries per input frame.
     // The base game Update loop runs unchanged unless a player id above 4 is present
     [HarmonyPatch]
@@ -503,6 +567,7 @@ namespace EightPlayers
     /// Widens the online lobby's row of remote player boxes to seven, cloning the
     /// existing boxes and scaling the row so that it still fits on screen.
     /// </summary>
+    [HarmonyPatch]
     internal static class LobbyLayout
     {
         // Name of the scaled container each box is placed in
@@ -510,6 +575,10 @@ namespace EightPlayers
 
         // Width, in vanilla box steps, that the automatic scale fits the row into
         private const float FreeSteps = 3.4f;
+
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(CharacterSelectHandler_online), "Awake")]
+        private static void CharacterSelectHandler_online_Awake(CharacterSelectHandler_online __instance) => Apply(__instance);
 
         public static void Apply(CharacterSelectHandler_online handler)
         {

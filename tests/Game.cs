@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using EightPlayers;
+using Steamworks;
+using UnityEngine;
+using Xunit;
+
+// The plugin is loaded once, and the game's state is shared, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>The game as the tests play it: started once, as the example starts it.</summary>
+static class Game
+{
+    public static readonly Plugin Plugin;
+    /// <summary>What was logged while the plugin loaded.</summary>
+    public static readonly string BootLog;
+
+    static Game()
+    {
+        Plugin plugin = null;
+        BootLog = Capture(() =>
+        {
+            Program.LayOutVanillaTables();
+            SteamClient.IsValid = true;
+            SteamClient.SteamId = Program.HostId;
+            plugin = Program.LoadPlugin();
+        });
+        Plugin = plugin;
+    }
+
+    /// <summary>Back to the host's seat in the menus, two seconds or more after any earlier check.</summary>
+    public static void Start()
+    {
+        SteamClient.SteamId = Program.HostId;
+        GameSession.inMenus = true;
+        Time.unscaledTime += 10f;
+    }
+
+    public static PlayerColors VanillaColors => Resources.FindObjectsOfTypeAll<PlayerColors>()[0];
+
+    /// <summary>
+    /// The host of an 8 player game, synced with every client: the delay buffer's three empty
+    /// frames are played.
+    /// </summary>
+    public static Host SyncedHost()
+    {
+        Start();
+        SteamManager manager = Program.JoinLobby(8);
+        manager.HostGame();
+        CharacterSelectHandler_online.ForceStartGame(VanillaColors);
+        manager.InitNetworkClient();
+        Host host = SteamManager.networkClientHandle;
+        foreach (Client c in host.clients) host.ReadPacket(new byte[] { (byte)c.PlayerId, 0, 0, 0, 0, 0 }, 6);
+        Updater.ReInit();
+        Time.deltaTime = 3.5f * GameTime.FixedTimeStep;
+        host.Update();
+        return host;
+    }
+
+    /// <summary>An input packet from a client: its id, sequence number, delay buffer size and input.</summary>
+    public static void Input(Host host, int playerId, uint seqNumber, byte delayBufferSize, byte input)
+    {
+        byte[] seq = BitConverter.GetBytes(seqNumber);
+        host.ReadPacket(new byte[] { (byte)playerId, seq[0], seq[1], seq[2], seq[3], delayBufferSize, input, 0 }, 8);
+    }
+
+    public static string Capture(Action action)
+    {
+        TextWriter console = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(log);
+        try { action(); }
+        finally { Console.SetOut(console); }
+        return log.ToString();
+    }
+
+    /// <summary>Steam hands a message from a peer to the game's socket.</summary>
+    public static void Hand(SteamId from, byte[] message)
+    {
+        IntPtr data = Marshal.AllocHGlobal(message.Length);
+        Marshal.Copy(message, 0, data, message.Length);
+        try { new SteamSocket().OnMessage(from, data, message.Length); }
+        finally { Marshal.FreeHGlobal(data); }
+    }
+}
