@@ -21,7 +21,6 @@ public static class Program
         LoadPlugin();
 
         SteamManager manager = JoinLobby(8);
-        Time.unscaledTime += 2f;
         manager.Update();
         manager.HostGame();
 

@@ -23,7 +23,7 @@ namespace Steamworks
         public static SteamId SteamId;
     }
 
-    public enum Result { None = 0, OK = 1, Fail = 2 }
+    public enum Result { OK = 1 }
 
     public static class SteamMatchmaking
     {
@@ -86,7 +86,7 @@ namespace Steamworks.Data
         public static implicit operator NetIdentity(SteamId value) => new NetIdentity { SteamId = value };
     }
 
-    public enum SendType { Unreliable = 0, Reliable = 8 }
+    public enum SendType { Reliable = 8 }
 
     /// <summary>A connection to one peer: what is sent is queued, as bytes, for that peer.</summary>
     public class Connection

@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32 }
 
     public class Object
     {
@@ -133,8 +133,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { }
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
     public class ScriptableObject : Object { }
 
     public class Transform : Component
@@ -198,7 +197,6 @@ namespace UnityEngine
         public static float Distance(Vector2 a, Vector2 b) => (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y));
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-        public override string ToString() => "(" + x + ", " + y + ")";
     }
 
     public struct Vector3

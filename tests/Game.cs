@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using EightPlayers;
 using Steamworks;
@@ -55,6 +57,18 @@ static class Game
         Updater.ReInit();
         Time.deltaTime = 3.5f * GameTime.FixedTimeStep;
         host.Update();
+        return host;
+    }
+
+    /// <summary>A peer in a lobby of 8 whose clients are the first members, with the given ids.</summary>
+    public static Host Peer(int localPlayerId, out List<SteamConnection> peers, params int[] clientIds)
+    {
+        Start();
+        List<SteamConnection> members = Program.JoinLobby(8).connectedPlayers;
+        var host = new Host();
+        host.Init(clientIds.Select((id, i) => new Client(id, members[i])).ToList(), localPlayerId, 0, 3, true);
+        SteamManager.networkClientHandle = host;
+        peers = members;
         return host;
     }
 

@@ -259,12 +259,8 @@ public class JobTests
     [Fact]
     public void Job11_Acks()
     {
-        Game.Start();
-        List<SteamConnection> peers = Program.JoinLobby(8).connectedPlayers;
-        var clients = new List<Client> { new Client(1, peers[0]), new Client(7, peers[1]) };
-        var host = new Host();
-        host.Init(clients, 6, 0, 3, true);
-        SteamManager.networkClientHandle = host;
+        Host host = Game.Peer(6, out List<SteamConnection> peers, 1, 7);
+        List<Client> clients = host.clients;
 
         clients[0].SendAck(6, 0);
         Assert.Equal(0x86, peers[0].connection.Sent.Dequeue()[0]);

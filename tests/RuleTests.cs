@@ -130,12 +130,8 @@ public class RuleTests
     [Fact]
     public void AckFlag()
     {
-        Game.Start();
-        List<SteamConnection> peers = Program.JoinLobby(8).connectedPlayers;
-        var clients = new List<Client> { new Client(2, peers[0]), new Client(6, peers[1]) };
-        var host = new Host();
-        host.Init(clients, 3, 0, 3, true);
-        SteamManager.networkClientHandle = host;
+        Host host = Game.Peer(3, out List<SteamConnection> peers, 2, 6);
+        List<Client> clients = host.clients;
 
         // Ids 1-4 are never flagged, and neither is an ack encoded outside ReadPacket, even after
         // a ReadPacket that failed
