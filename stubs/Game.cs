@@ -94,7 +94,10 @@ public class SteamManager : MonoBehaviour
         ulong[] ids = { p.p1_id, p.p2_id, p.p3_id, p.p4_id };
         var clients = new List<Client>();
         foreach (SteamConnection c in connectedPlayers)
-            if (Array.IndexOf(ids, c.id.Value) >= 0) clients.Add(new Client(Array.IndexOf(ids, c.id.Value) + 1, c));
+        {
+            int slot = Array.IndexOf(ids, c.id.Value);
+            if (slot >= 0) clients.Add(new Client(slot + 1, c));
+        }
         networkClient.Init(clients, Array.IndexOf(ids, SteamClient.SteamId.Value) + 1, p.currentLevel, startFrameBuffer, checkForDesyncs);
         networkClientHandle = networkClient;
     }

@@ -72,6 +72,28 @@ static class Game
         return host;
     }
 
+    /// <summary>
+    /// The online lobby wakes with its three remote boxes, 250 wide, at x = 0, -300 and 300 and
+    /// the given height, each dressed as the test needs.
+    /// </summary>
+    public static CharacterSelectHandler_online WakeLobby(float y, Action<CSBox_online> dress)
+    {
+        Transform row = new GameObject("Row", typeof(RectTransform)).transform;
+        var boxes = new List<CSBox_online>();
+        foreach (float x in new[] { 0f, -300f, 300f })
+        {
+            var rect = (RectTransform)new GameObject("Box", typeof(RectTransform)).transform;
+            rect.SetParent(row, false);
+            rect.localPosition = new Vector3(x, y, 0f);
+            rect.sizeDelta = new Vector2(250f, 400f);
+            boxes.Add(rect.gameObject.AddComponent<CSBox_online>());
+            dress(boxes[boxes.Count - 1]);
+        }
+        var template = new GameObject("CharacterSelect").AddComponent<CharacterSelectHandler_online>();
+        template.networkPlayerBoxes = boxes.ToArray();
+        return UnityEngine.Object.Instantiate(template, null);
+    }
+
     /// <summary>An input packet from a client: its id, sequence number, delay buffer size and input.</summary>
     public static void Input(Host host, int playerId, uint seqNumber, byte delayBufferSize, byte input)
     {

@@ -329,11 +329,18 @@ public class JobTests
         Assert.Equal(8, handler.slimes.Select(s => (Vector2)s.transform.localPosition).Distinct().Count());
     }
 
+    /// <summary>A box in use: shown, with its player.</summary>
+    static void DressTaken(CSBox_online box)
+    {
+        box.isVisible = true;
+        box.connectedPlayer = new SteamConnection();
+    }
+
     [Fact]
     public void Job14_LobbyRow()
     {
         Game.Start();
-        CharacterSelectHandler_online handler = WakeLobby(out List<CSBox_online> boxes);
+        CharacterSelectHandler_online handler = Game.WakeLobby(-50f, DressTaken);
         float scale = (3.4f * 300f + 250f) / (6f * 300f + 250f);
         Assert.Equal(7, handler.networkPlayerBoxes.Length);
         Assert.All(handler.networkPlayerBoxes.Skip(3), box => Assert.False(box.isVisible || box.connectedPlayer != null));
@@ -358,7 +365,7 @@ public class JobTests
         Game.Plugin.Config.Reload();
         try
         {
-            handler = WakeLobby(out boxes);
+            handler = Game.WakeLobby(-50f, DressTaken);
             Assert.All(handler.networkPlayerBoxes, box => Assert.Equal(0.5f, box.transform.parent.localScale.x));
         }
         finally
@@ -368,24 +375,4 @@ public class JobTests
         }
     }
 
-    /// <summary>The online lobby wakes with its three remote boxes at x = -300, 0 and 300.</summary>
-    static CharacterSelectHandler_online WakeLobby(out List<CSBox_online> boxes)
-    {
-        var row = new GameObject("Row", typeof(RectTransform)).transform;
-        boxes = new List<CSBox_online>();
-        foreach (float x in new[] { 0f, -300f, 300f })
-        {
-            var rect = (RectTransform)new GameObject("Box", typeof(RectTransform)).transform;
-            rect.SetParent(row, false);
-            rect.localPosition = new Vector3(x, -50f, 0f);
-            rect.sizeDelta = new Vector2(250f, 400f);
-            CSBox_online box = rect.gameObject.AddComponent<CSBox_online>();
-            box.isVisible = true;
-            box.connectedPlayer = new SteamConnection();
-            boxes.Add(box);
-        }
-        var template = new GameObject("CharacterSelect").AddComponent<CharacterSelectHandler_online>();
-        template.networkPlayerBoxes = boxes.ToArray();
-        return UnityEngine.Object.Instantiate(template, null);
-    }
 }

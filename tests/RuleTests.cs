@@ -173,26 +173,15 @@ public class RuleTests
     public void LobbySlideDistance()
     {
         Game.Start();
-        var row = new GameObject("Row", typeof(RectTransform)).transform;
-        var boxes = new List<CSBox_online>();
-        foreach (float x in new[] { -300f, 0f, 300f })
+        // Hidden below the row: the slide holds each box at -600 and brings it up to 0
+        CharacterSelectHandler_online handler = Game.WakeLobby(-600f, box =>
         {
-            var rect = (RectTransform)new GameObject("Box", typeof(RectTransform)).transform;
-            rect.SetParent(row, false);
-            rect.sizeDelta = new Vector2(250f, 400f);
-            // Hidden below the row: the slide holds it at -600 and brings it up to 0
-            rect.localPosition = new Vector3(x, -600f, 0f);
-            var slide = rect.gameObject.AddComponent<AnimateInOutUI>();
+            var slide = box.gameObject.AddComponent<AnimateInOutUI>();
             slide.originalHeights = new[] { 0f };
-            slide.animatedTransforms = new[] { rect };
+            slide.animatedTransforms = new[] { (RectTransform)box.transform };
             slide.startHeight = -600f;
             slide.endHeight = 0f;
-            boxes.Add(rect.gameObject.AddComponent<CSBox_online>());
-        }
-        var template = new GameObject("CharacterSelect").AddComponent<CharacterSelectHandler_online>();
-        template.networkPlayerBoxes = boxes.ToArray();
-
-        CharacterSelectHandler_online handler = UnityEngine.Object.Instantiate(template, null);
+        });
 
         float scale = handler.networkPlayerBoxes[0].transform.parent.localScale.x;
         Assert.True(scale < 1f);
