@@ -489,9 +489,9 @@ namespace EightPlayers
 
             if (clients.Count > 0) h.renderDebugText(isCatchingUp);
 
-            // Takes this frame's time back so that halting does not bank simulation time to burn
-            // through later.
-            h.timePassed -= UnityEngine.Time.deltaTime;
+            // Takes this frame's time back, as capped when it was added, so that halting does not
+            // bank simulation time to burn through later.
+            h.timePassed -= UnityEngine.Mathf.Min(UnityEngine.Time.deltaTime, 8f * (float)GameTime.FixedTimeStep);
         }
 
         private static void ProcessNetworkPackets(Host h)

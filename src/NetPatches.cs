@@ -5,6 +5,7 @@ using Steamworks;
 using Steamworks.Data;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using Color = UnityEngine.Color;
 
 namespace EightPlayers
 {
@@ -190,12 +191,16 @@ namespace EightPlayers
             List<Client> clients = new List<Client>();
             foreach (SteamConnection conn in __instance.connectedPlayers)
             {
+                int filled = 0;
                 for (int id = 1; id <= 8; id++)
                 {
-                    // Ids above nrOfPlayers are never matched. With nrOfPlayers 6, only ids 1 to 6
-                    // are checked. A connection with no matching id gets no Client.
-                    if (id > req.nrOfPlayers) break;
-                    if (conn.id.Value == ExtStart.SteamIdOf(req, id))
+                    // Only the first nrOfPlayers filled slots are matched, the players that
+                    // ForceStartGame creates; a filled slot after an empty one still counts. A
+                    // connection with no matching id gets no Client.
+                    ExtStart.GetSlot(req, id, out ulong steamId, out _, out _, out byte ability1, out _, out _);
+                    if (ability1 == 0) continue;
+                    if (++filled > req.nrOfPlayers) break;
+                    if (conn.id.Value == steamId)
                     {
                         clients.Add(new Client(id, conn));
                         break;

@@ -35,6 +35,12 @@ public class RuleTests
         Assert.Equal(Enumerable.Range(1, 6), PlayerHandler.Get().PlayerList().Select(p => p.Id));
         manager.InitNetworkClient();
         Assert.Equal(Enumerable.Range(2, 5), SteamManager.networkClientHandle.clients.Select(c => c.PlayerId));
+        // A filled slot after an empty one is still made and still gets its Client
+        SteamManager.startParameters.p4_ability1 = 0;
+        CharacterSelectHandler_online.ForceStartGame(Game.VanillaColors);
+        Assert.Equal(new[] { 1, 2, 3, 5, 6, 7 }, PlayerHandler.Get().PlayerList().Select(p => p.Id));
+        manager.InitNetworkClient();
+        Assert.Equal(new[] { 2, 3, 5, 6, 7 }, SteamManager.networkClientHandle.clients.Select(c => c.PlayerId));
     }
 
     [Fact]
