@@ -74,7 +74,7 @@ namespace EightPlayers
                     a1 = p.p4_ability1; a2 = p.p4_ability2; a3 = p.p4_ability3; break;
                 default:
                     // Only ids 5-8 come from the extension; any other id yields all zeros.
-                    if (id >= FirstExtSlot && id <= 8)
+                    if (id >= FirstExtSlot && id <= Plugin.MaxPlayers)
                     {
                         steamId = Ids[id]; color = Colors[id]; team = Teams[id];
                         a1 = Ab1[id]; a2 = Ab2[id]; a3 = Ab3[id];
@@ -186,7 +186,7 @@ namespace EightPlayers
         public static int LocalPlayerId(StartRequestPacket p)
         {
             ulong local = SteamClient.SteamId.Value;
-            for (int id = 1; id <= 8; id++)
+            for (int id = 1; id <= Plugin.MaxPlayers; id++)
             {
                 if (SteamIdOf(p, id) == local) return id;
             }

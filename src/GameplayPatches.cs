@@ -21,7 +21,7 @@ namespace EightPlayers
             // Arrays that are already eight or longer are left alone, so a second Awake does not
             // extend them twice.
             if (__instance.teamSpawns == null || __instance.teamSpawns.Length == 0
-                || __instance.teamSpawns.Length >= 8)
+                || __instance.teamSpawns.Length >= Plugin.MaxTeams)
                 return;
 
             __instance.teamSpawns = SpawnPlanner.ExtendTeamSpawns(__instance);
@@ -67,7 +67,7 @@ namespace EightPlayers
                 {
                     // MoveLabelsFrom keeps any branch that jumped to the old constant landing on
                     // the new one. Every new int[4] is widened, not just the first.
-                    code[i] = new CodeInstruction(OpCodes.Ldc_I4, 8)
+                    code[i] = new CodeInstruction(OpCodes.Ldc_I4, Plugin.MaxTeams)
                         .MoveLabelsFrom(code[i]);
                     teamCountsPatched = true;
                     continue;
@@ -364,7 +364,7 @@ namespace EightPlayers
                     uint highestSeqNumber = 0;
                     int configuredSize = 0;
 
-                    for (int i = 1; i <= 8; i++)
+                    for (int i = 1; i <= Plugin.MaxPlayers; i++)
                     {
                         // Target sizes are taken from the frame before this one, and the sequence
                         // number from this one.
@@ -404,7 +404,7 @@ namespace EightPlayers
                 // WaitForInputs measures its rebroadcast intervals from this time.
                 h.lastRebroadcastTime = UnityEngine.Time.unscaledTime;
 
-                for (int i = 1; i <= 8; i++)
+                for (int i = 1; i <= Plugin.MaxPlayers; i++)
                 {
                     var player = PlayerHandler.Get().GetPlayer(i);
                     // Slots without a player are skipped, and their input is never applied.
@@ -537,11 +537,11 @@ namespace EightPlayers
                     // the packet is dropped.
                     InputPacket packet = clients[clientIndex].inputHistory.Dequeue();
                     int slot = clients[clientIndex].PlayerId;
-                    if (slot >= 1 && slot <= 8) unified[slot] = packet;
+                    if (slot >= 1 && slot <= Plugin.MaxPlayers) unified[slot] = packet;
                 }
 
                 InputPacket own = h.sentPacketHistory.Dequeue();
-                if (h.localPlayerId >= 1 && h.localPlayerId <= 8) unified[h.localPlayerId] = own;
+                if (h.localPlayerId >= 1 && h.localPlayerId <= Plugin.MaxPlayers) unified[h.localPlayerId] = own;
 
                 inputBuffer.Enqueue(unified);
                 h.UpdatesPlacedInDelayBuffer++;

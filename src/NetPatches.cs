@@ -141,7 +141,7 @@ namespace EightPlayers
             {
                 // Only ids 5 to 8 travel in ExtStart. Ids 1 to 4 are left to the game's own start
                 // packet.
-                if (p.Id < 5 || p.Id > 8) continue;
+                if (p.Id < ExtStart.FirstExtSlot || p.Id > Plugin.MaxPlayers) continue;
                 foreach (SteamConnection c in connections)
                 {
                     // A player with no matching connection keeps the abilities already stored for
@@ -171,7 +171,7 @@ namespace EightPlayers
             foreach (Player p in PlayerHandler.Get().PlayerList())
             {
                 int id = p.Id;
-                if (id >= 5 && id <= 8)
+                if (id >= ExtStart.FirstExtSlot && id <= Plugin.MaxPlayers)
                 {
                     // Runs before the next level loads, so players 5 to 8 get the host's abilities
                     // for it.
@@ -192,7 +192,7 @@ namespace EightPlayers
             foreach (SteamConnection conn in __instance.connectedPlayers)
             {
                 int filled = 0;
-                for (int id = 1; id <= 8; id++)
+                for (int id = 1; id <= Plugin.MaxPlayers; id++)
                 {
                     // Only the first nrOfPlayers filled slots are matched, the players that
                     // ForceStartGame creates; a filled slot after an empty one still counts. A
@@ -235,7 +235,7 @@ namespace EightPlayers
             // Every slot, including ids 5 to 8, is read from the extended start data.
             List<Player> list = new List<Player>();
             int created = 0;
-            for (int id = 1; id <= 8; id++)
+            for (int id = 1; id <= Plugin.MaxPlayers; id++)
             {
                 ExtStart.GetSlot(req, id, out ulong steamId, out byte selectedColor, out byte team, out byte ability1, out byte ability2, out byte ability3);
                 // A slot whose first ability is 0 is empty.
@@ -312,7 +312,7 @@ namespace EightPlayers
             switch (size)
             {
                 case 6:
-                case 59:
+                case ExtStart.PacketSize:
                     break;
                 default:
                     return true;
@@ -423,7 +423,7 @@ namespace EightPlayers
             if (beams == null || beams.beamColors == null || beams.beamColors.Length == 0) return;
 
             // The target is at least 8, even if every player color table is shorter.
-            int target = 8;
+            int target = Plugin.MaxPlayers;
             foreach (PlayerColors colors in Resources.FindObjectsOfTypeAll<PlayerColors>())
             {
                 if (colors != null && colors.playerColors != null) target = Mathf.Max(target, colors.playerColors.Length);
