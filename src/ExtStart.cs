@@ -86,8 +86,7 @@ namespace EightPlayers
 
         public static ulong SteamIdOf(StartRequestPacket p, int id)
         {
-            ulong steamId; byte color, team, a1, a2, a3;
-            GetSlot(p, id, out steamId, out color, out team, out a1, out a2, out a3);
+            GetSlot(p, id, out ulong steamId, out _, out _, out _, out _, out _);
             return steamId;
         }
 

@@ -252,7 +252,7 @@ namespace EightPlayers
             foreach (Player p in list)
             {
                 // The Steam id is set after InitPlayer, since InitPlayer is not given it.
-                p.steamId = (SteamId)ExtStart.SteamIdOf(req, p.Id);
+                p.steamId = ExtStart.SteamIdOf(req, p.Id);
                 if (p.Id == localId) local = p;
             }
 
