@@ -11,7 +11,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-/// <summary>One test a job of ../shared/JOBS.md, each through the plugin as BepInEx loads it.</summary>
+/// <summary>One test for each of the plugin's jobs, each through the plugin as BepInEx loads it.</summary>
 public class JobTests
 {
     /// <summary>The host starts an 8 player game; this peer then takes member's seat and gets the packets.</summary>
@@ -40,7 +40,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job01_Load()
+    public void Load()
     {
         Game.Start();
         Assert.Equal(8, Constants.MAX_PLAYERS);
@@ -58,7 +58,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job02_LobbyLimit()
+    public void LobbyLimit()
     {
         Game.Start();
         SteamManager manager = Program.JoinLobby(8);
@@ -84,7 +84,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job03_VersionStamp()
+    public void VersionStamp()
     {
         Game.Start();
         SteamManager manager = Program.JoinLobby(8);
@@ -123,7 +123,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job04_Colors()
+    public void Colors()
     {
         Game.Start();
         Program.LayOutVanillaTables();
@@ -144,7 +144,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job05_HostStart()
+    public void HostStart()
     {
         Game.Start();
         SteamManager manager = Program.JoinLobby(8);
@@ -166,7 +166,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job06_HostNextLevel()
+    public void HostNextLevel()
     {
         Game.Start();
         SteamManager manager = Program.JoinLobby(8);
@@ -181,7 +181,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job07_ClientReceive()
+    public void ClientReceive()
     {
         SteamManager manager = StartAsClient(6);
         byte[] packet = manager.connectedPlayers[5].connection.Sent.First(p => p.Length == 59);
@@ -199,7 +199,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job08_ClientStart()
+    public void ClientStart()
     {
         StartAsClient(6);
         var loaded = new List<string>();
@@ -228,7 +228,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job09_ClientNetwork()
+    public void ClientNetwork()
     {
         SteamManager manager = StartAsClient(6);
         // This peer sees the host where the host sees it
@@ -243,7 +243,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job10_ClientNextLevel()
+    public void ClientNextLevel()
     {
         SteamManager manager = StartAsClient(6);
         CharacterSelectHandler_online.ForceStartGame(Game.VanillaColors);
@@ -257,7 +257,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job11_Acks()
+    public void Acks()
     {
         Host host = Game.Peer(6, out List<SteamConnection> peers, 1, 7);
         List<Client> clients = host.clients;
@@ -274,7 +274,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job12_Lockstep()
+    public void Lockstep()
     {
         Host host = Game.SyncedHost();
         Assert.Equal(3, Updater.SimulationTicks);
@@ -304,7 +304,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job13_Spawns()
+    public void Spawns()
     {
         Game.Start();
         Assert.DoesNotContain("SpawnPlayers:", Game.BootLog);
@@ -337,7 +337,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job14_LobbyRow()
+    public void LobbyRow()
     {
         Game.Start();
         CharacterSelectHandler_online handler = Game.WakeLobby(-50f, DressTaken);
