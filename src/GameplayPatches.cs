@@ -175,6 +175,9 @@ namespace EightPlayers
         // Index 0 is unused
         private static InputPacket[] NewFrame() { return new InputPacket[9]; }
 
+        // This frame's time, at most eight fixed steps: Update adds it and WaitForInputs takes it back
+        private static float CappedFrameTime() => UnityEngine.Mathf.Min(UnityEngine.Time.deltaTime, 8f * (float)GameTime.FixedTimeStep);
+
         /// <summary>
         /// Both the player id and the Steam id must match the same client.
         /// </summary>
@@ -290,8 +293,7 @@ namespace EightPlayers
 
             // Caps one frame's contribution at eight fixed steps, so a long stall cannot queue an
             // unbounded number of ticks. A step of 1/60 s would cap it at about 0.133 s.
-            float overflowLimit = 8f * (float)GameTime.FixedTimeStep;
-            h.timePassed += UnityEngine.Mathf.Min(UnityEngine.Time.deltaTime, overflowLimit);
+            h.timePassed += CappedFrameTime();
 
             bool overrideTimeStamp = false;
 
@@ -491,7 +493,7 @@ namespace EightPlayers
 
             // Takes this frame's time back, as capped when it was added, so that halting does not
             // bank simulation time to burn through later.
-            h.timePassed -= UnityEngine.Mathf.Min(UnityEngine.Time.deltaTime, 8f * (float)GameTime.FixedTimeStep);
+            h.timePassed -= CappedFrameTime();
         }
 
         private static void ProcessNetworkPackets(Host h)
